@@ -159,10 +159,9 @@ namespace OrbitalAbsorptionDish
         private PowerBeam FindBeamOnDish()
         {
             // Checks the dish's cells and finds any PowerBeam object within them.
-            var occupiedRect = this.parent.OccupiedRect();
             // The first live beam in rectangle order wins; any other beams on the dish are
             // ignored.
-            foreach (var cell in occupiedRect)
+            foreach (var cell in this.parent.OccupiedRect())
             {
                 var thingsInCell = this.parent.Map.thingGrid.ThingsListAtFast(cell);
                 for (int i = 0; i < thingsInCell.Count; i++)

@@ -12,8 +12,7 @@ namespace OrbitalAbsorptionDish
     {
         static HarmonyInit()
         {
-            Harmony harmony = new Harmony("RaldeRix.OrbitalAbsorptionDish");
-            harmony.PatchAll();
+            new Harmony("RaldeRix.OrbitalAbsorptionDish").PatchAll();
         }
     }
 }
