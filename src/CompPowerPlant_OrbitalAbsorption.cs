@@ -144,7 +144,7 @@ namespace OrbitalAbsorptionDish
                 // NO VALID BEAM WAS FOUND THIS TICK.
                 if (wasTrackingLastTick)
                 {
-                    Dbg($"LOST beam.");
+                    Dbg("LOST beam.");
                     // Uses the previous tick's trackedBeam, so it must run before trackedBeam is
                     // cleared below.
                     SafelyExtinguishBeam();
